@@ -70,6 +70,7 @@ namespace Microsoft.Ceres.DocParsing.External.FormatDetectionClient
             detectedFormat = NameFormat(head.AsSpan(0, read), fileExtension);
             if (m_encodingDetector is not null)
             {
+                content.Seek(0, SeekOrigin.Begin);
                 detectedEncoding = m_encodingDetector.Detect(content, string.Empty, null!);
             }
         }
