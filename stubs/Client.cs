@@ -84,9 +84,12 @@ namespace Microsoft.Ceres.DocParsing.Runtime.Client
 
             // The body is cut at a whole character so that its UTF-8 form fits the limit.
             string body = text.ToString();
-            byte[] fitted = new byte[Math.Min(configuration.MaxTextContentSizeBytes, Encoding.UTF8.GetMaxByteCount(body.Length))];
-            Utf8.FromUtf16(body, fitted, out int charsFitted, out _);
-            value.Add("text", body.Substring(0, charsFitted));
+            if (Encoding.UTF8.GetByteCount(body) > configuration.MaxTextContentSizeBytes)
+            {
+                Utf8.FromUtf16(body, new byte[configuration.MaxTextContentSizeBytes], out int charsFitted, out _);
+                body = body.Substring(0, charsFitted);
+            }
+            value.Add("text", body);
 
             contentString = result.ToString(Formatting.None);
             metadataString = new JObject { { "format", format }, { "encoding", encoding.WebName } }.ToString(Formatting.None);
