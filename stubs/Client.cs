@@ -67,7 +67,7 @@ namespace Microsoft.Ceres.DocParsing.Runtime.Client
                             ReadPackage(nested, properties, text, withCoreProperties: false);
                             embedded.Add(properties);
                         }
-                        catch (InvalidDataException ex)
+                        catch (Exception ex) when (ex is InvalidDataException or System.Xml.XmlException)
                         {
                             errors.AppendLine($"{entry.FullName}: {ex.Message}");
                         }
