@@ -106,7 +106,7 @@ namespace Microsoft.Ceres.DocParsing.Native
                 IExternalClient parsingClient = GetParsingClient(parsedConfigurationValue.IsEncodingDetectionEnabled, parsedConfigurationValue.EncodingDetectorMaxReadLength);
                 // The handle is not owned here, so the native caller keeps it open and closes it
                 // itself.
-                FileStream content = new FileStream(new SafeFileHandle(fileHandle, false), FileAccess.Read);
+                using FileStream content = new FileStream(new SafeFileHandle(fileHandle, false), FileAccess.Read);
                 parsingClient.Parse(
                     content,
                     parsingConfigurations,

@@ -165,8 +165,11 @@ namespace Microsoft.Ceres.DocParsing.Native
                 {
                     jsonValue.Add(PROPERTY_ID_PREFIX + msipLabelIdKey, idValue);
                 }
-                m_TotalMsipLabelPropertiesCount++;
-                this.m_customPropertyKeys.Add(msipLabelIdKey);
+                // An _Id marker already in the document was counted while scanning.
+                if (this.m_customPropertyKeys.Add(msipLabelIdKey))
+                {
+                    m_TotalMsipLabelPropertiesCount++;
+                }
 
                 // Update extractedKeyValuePairs
                 if (!m_extractedKeyValuePairs.ContainsKey(msipLabelIdKey))
