@@ -49,7 +49,7 @@ namespace Microsoft.Ceres.DocParsing.Native
                 return ex.HResult;
             }
 
-            return 0;
+            return (int)Constants.S_OK;
         }
 
         /// <summary>
