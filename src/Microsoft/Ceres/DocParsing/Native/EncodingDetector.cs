@@ -13,7 +13,7 @@ namespace Microsoft.Ceres.DocParsing.Native
     {
         private long encodingDetectorMaxReadLength;
 
-        public EncodingDetector(long encodingDetectorMaxReadLength = 100000)
+        public EncodingDetector(long encodingDetectorMaxReadLength = TextExtractionConfigurations.c_EncodingDetectorMaxReadLength)
         {
             this.encodingDetectorMaxReadLength = encodingDetectorMaxReadLength;
         }
